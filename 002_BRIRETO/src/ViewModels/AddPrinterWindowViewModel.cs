@@ -14,8 +14,11 @@ using Lextm.SharpSnmpLib.Messaging;
 using BRIRETO.Infrastructure;
 using BRIRETO.Models;
 using BRIRETO.Services;
+using BRIRETO.Services.Calculators;
 using OjX.Core.Models;
 using OjX.Core.Services;
+using ICounterCollectionService = BRIRETO.Services.ICounterCollectionService;
+using CounterCollectionService = BRIRETO.Services.CounterCollectionService;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -822,7 +825,7 @@ namespace BRIRETO.ViewModels
                     return;
                 }
 
-                var oidLookup = await OidLookupHelper.LookupWithFallbackAsync(_apiService, printer.Manufacturer, printer.Model);
+                var oidLookup = await OidLookupHelper.LookupWithFallbackAsync(_apiService, printer.Manufacturer, printer.Model, "AddPrinterWindow.CollectCounterAndToner");
 
                 // No server mappings means counters cannot be read. The printer is marked as
                 // needing info registration, which RegisterPrinterInfoCommand is there to provide.
@@ -905,7 +908,7 @@ namespace BRIRETO.ViewModels
 
             return new TonerCalculationInfo
             {
-                CalculationMethodId = ResolveTonerCalculationMethodId(calculationMethod),
+                CalculationMethodId = PrinterDataCalculationEngine.ResolveTonerCalculationMethodId(calculationMethod),
                 CalculationMethod = calculationMethod,
                 BlackTonerLevelOid = tonerCalculationDto.BlackTonerLevelOid,
                 BlackTonerMaxOid = tonerCalculationDto.BlackTonerMaxOid,
@@ -920,28 +923,6 @@ namespace BRIRETO.ViewModels
                 YellowTonerMaxOid = tonerCalculationDto.YellowTonerMaxOid,
                 YellowMaxCapacity = tonerCalculationDto.YellowMaxCapacity,
                 Notes = tonerCalculationDto.Notes
-            };
-        }
-
-        /// <summary>
-        /// Matches case-insensitively after ToLowerInvariant and maps paired aliases to the same
-        /// ID; for example "MaxAndUsed" gives 2. Unknown names fall back to the same ID as
-        /// "direct".
-        /// </summary>
-        private static int ResolveTonerCalculationMethodId(string calculationMethod)
-        {
-            return calculationMethod.ToLowerInvariant() switch
-            {
-                "direct" or "percentage" => 0,
-                "maxandremaining" or "maxandcurrent" => 1,
-                "maxandused" or "currentonly" => 2,
-                "capacitybased" => 3,
-                "customrange" => 4,
-                "tenthspercentage" => 5,
-                "reversepercentage" => 6,
-                "weightbased" => 7,
-                "volumecapacitybased" => 8,
-                _ => 0
             };
         }
 

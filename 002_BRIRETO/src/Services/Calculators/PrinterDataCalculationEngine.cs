@@ -194,6 +194,28 @@ namespace BRIRETO.Services.Calculators
         }
 
         /// <summary>
+        /// Matches case-insensitively after ToLowerInvariant and maps paired aliases to the same
+        /// ID; for example "MaxAndUsed" gives 2. Unknown names fall back to the same ID as
+        /// "direct".
+        /// </summary>
+        public static int ResolveTonerCalculationMethodId(string calculationMethod)
+        {
+            return calculationMethod.ToLowerInvariant() switch
+            {
+                "direct" or "percentage" => 0,
+                "maxandremaining" or "maxandcurrent" => 1,
+                "maxandused" or "currentonly" => 2,
+                "capacitybased" => 3,
+                "customrange" => 4,
+                "tenthspercentage" => 5,
+                "reversepercentage" => 6,
+                "weightbased" => 7,
+                "volumecapacitybased" => 8,
+                _ => 0
+            };
+        }
+
+        /// <summary>
         /// Maps -3 to 100 and -2 to 20. It treats -1, and anything else outside 0 to 100, as
         /// unknown (null) and passes 0 to 100 through unchanged.
         /// </summary>
