@@ -29,6 +29,9 @@ using BRIRETO.Services.Abstractions;
 using BRIRETO.Views;
 using OjX.Core.Models;
 using OjX.Core.Services;
+using Printer = BRIRETO.Models.Printer;
+using ICounterCollectionService = BRIRETO.Services.ICounterCollectionService;
+using CounterCollectionService = BRIRETO.Services.CounterCollectionService;
 
 namespace BRIRETO.ViewModels
 {
@@ -1339,6 +1342,11 @@ namespace BRIRETO.ViewModels
         {
             if (printer == null) return;
 
+            var diagnosticWindow = new DiagnosticWindow(_apiService, ResolveCounterCollectionService(), printer)
+            {
+                Owner = System.Windows.Application.Current.MainWindow
+            };
+            diagnosticWindow.ShowDialog();
         }
 
         /// <summary>
