@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
 
@@ -23,8 +22,7 @@ namespace PrinterAgent
 
         private readonly Variable[] _table; // sorted by OID, numeric order
         private Socket? _socket;
-        private CancellationTokenSource? _stop;
-        private Task? _loop;
+        private Thread? _loop;
 
         /// <summary>Agent on address:port serving the table file at tablePath.</summary>
         public SnmpAgent(IPAddress address, string tablePath, int port = DefaultPort)
@@ -64,54 +62,51 @@ namespace PrinterAgent
             }
             Port = ((IPEndPoint)socket.LocalEndPoint!).Port;
             _socket = socket;
-            _stop = new CancellationTokenSource();
-            _loop = Task.Run(() => ServeAsync(socket, _stop.Token));
+            // A thread of its own, so that callers blocking pool threads on SNMP requests (the
+            // SharpSnmpLib calls are synchronous) cannot starve the agent that should answer them.
+            _loop = new Thread(() => Serve(socket)) { IsBackground = true, Name = "PrinterAgent " + Address };
+            _loop.Start();
         }
 
         public void Stop()
         {
             if (_socket == null) return;
-            _stop!.Cancel();
             _socket.Dispose();
-            try { _loop!.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
-            _stop.Dispose();
+            _loop!.Join(TimeSpan.FromSeconds(5));
             _socket = null;
-            _stop = null;
             _loop = null;
         }
 
         public void Dispose() => Stop();
 
-        private async Task ServeAsync(Socket socket, CancellationToken stop)
+        private void Serve(Socket socket)
         {
             var buffer = new byte[65536];
-            EndPoint any = new IPEndPoint(Address.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
-            while (!stop.IsCancellationRequested)
+            while (true)
             {
-                SocketReceiveFromResult received;
+                EndPoint from = new IPEndPoint(Address.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
+                int count;
                 try
                 {
-                    received = await socket.ReceiveFromAsync(buffer, SocketFlags.None, any, stop);
+                    count = socket.ReceiveFrom(buffer, ref from);
                 }
-                catch (OperationCanceledException) { return; }
                 catch (ObjectDisposedException) { return; }
                 catch (SocketException e) when (e.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionRefused)
                 {
                     continue;
                 }
-                catch (SocketException) when (stop.IsCancellationRequested) { return; }
+                catch (SocketException) { return; }
 
-                byte[]? reply = Answer(buffer, received.ReceivedBytes, received.RemoteEndPoint);
+                byte[]? reply = Answer(buffer, count, from);
                 if (reply == null) continue;
                 try
                 {
-                    await socket.SendToAsync(reply, SocketFlags.None, received.RemoteEndPoint, stop);
+                    socket.SendTo(reply, from);
                 }
-                catch (OperationCanceledException) { return; }
                 catch (ObjectDisposedException) { return; }
                 catch (SocketException e)
                 {
-                    Log?.Invoke($"send to {received.RemoteEndPoint} failed: {e.SocketErrorCode}");
+                    Log?.Invoke($"send to {from} failed: {e.SocketErrorCode}");
                 }
             }
         }
