@@ -1,6 +1,6 @@
 /*
  * Shows a read-only diagnostic log for one printer: DiagnosticWindowViewModel, built from the API
- * service, counter service and printer, fills LogMessages, and the window only closes itself or
+ * service, counter service and printer, fills DiagnosticText, and the window only closes itself or
  * scrolls the log viewer when the ViewModel signals.
  */
 using System.Windows;
@@ -27,7 +27,7 @@ namespace BRIRETO.Views
             // ViewModel 이벤트 구독 (View가 그 창 자체에 접근하여 제어)
             _viewModel.RequestClose += (sender, args) => Close();
 
-            // 자동 스크롤 기능: LogMessages가 변경됐을 때 호출됨
+            // 자동 스크롤 기능: DiagnosticText가 변경됐을 때 호출됨
             // ScrollViewer에 대한 컨트롤 권한을 ViewModel로 넘기지 않고 View가 소유하되,
             // ViewModel이 필요할 때 신호(Action/Event)를 보내는 식으로 설계합니다.
             // 여기서는 가벼운 이벤트 기반으로 Scroll 이벤트를 트리거하게 합니다.
