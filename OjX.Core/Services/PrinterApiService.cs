@@ -1,9 +1,9 @@
 /*
  * The counter collection service's client of the web service, registered as a typed HttpClient.
  * Every URL is _baseUrl, which SetBaseUrl keeps free of a trailing slash, plus the path. It looks
- * up a model's OID mappings (GET /api/oid/lookup) and converts them, with the toner calculation,
- * to the local models; fetches a printer's contract (GET /api/printers/contract, by InstanceId,
- * else by serial number and site); and uploads one reading as a one-element JSON array to the
+ * up a model's OID mappings (GET /api/oid/lookup), read straight into the local models; fetches
+ * a printer's contract (GET /api/printers/contract, by InstanceId, else by serial number and
+ * site); and uploads one reading as a one-element JSON array to the
  * batch endpoint CounterUploadRoutePolicy gives. JSON goes out under the declared PascalCase names
  * and is read ignoring case, as the desktop ApiService does. A row the server rejects comes back
  * as Success = false with the server's reasons in Message; an error status also gives
@@ -18,6 +18,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using BRIRETO.Services.Calculators;
 using OjX.Core.Models;
 
 namespace OjX.Core.Services
@@ -44,7 +45,7 @@ namespace OjX.Core.Services
 
         /// <summary>
         /// Blank inputs, an error status and any exception give a failed result with a message;
-        /// null lists and blank names in the reply become empty values.
+        /// a null mapping list becomes empty and a blank SNMP version "SNMPv2c".
         /// </summary>
         public async Task<OidLookupResult?> LookupOidsAsync(string manufacturer, string model)
         {
@@ -62,20 +63,28 @@ namespace OjX.Core.Services
                     return new OidLookupResult { Success = false, Message = "OID 매핑을 찾을 수 없습니다." };
                 }
 
-                var body = await response.Content.ReadFromJsonAsync<LookupResponseBody>(ApiJsonOptions);
-                if (body == null)
+                // The reply's names match the local models, so it is read into them directly.
+                var result = await response.Content.ReadFromJsonAsync<OidLookupResult>(ApiJsonOptions);
+                if (result == null)
                 {
                     return new OidLookupResult { Success = false, Message = "OID 응답이 비어 있습니다." };
                 }
 
-                return new OidLookupResult
+                result.OidMappings ??= new List<OidMappingInfo>();
+                foreach (var mapping in result.OidMappings.Where(m => string.IsNullOrWhiteSpace(m.SnmpVersion)))
                 {
-                    Success = body.Success,
-                    Message = body.Message,
-                    OidMappings = (body.OidMappings ?? new List<MappingBody>()).Select(ToMappingInfo).ToList(),
-                    TonerCalculation = ToTonerCalculationInfo(body.TonerCalculation),
-                    CounterFormula = body.CounterFormula
-                };
+                    mapping.SnmpVersion = "SNMPv2c";
+                }
+                if (result.TonerCalculation != null)
+                {
+                    // A blank method name is "Direct"; the id follows the name, so the two agree.
+                    if (string.IsNullOrWhiteSpace(result.TonerCalculation.CalculationMethod))
+                    {
+                        result.TonerCalculation.CalculationMethod = "Direct";
+                    }
+                    result.TonerCalculation.CalculationMethodId = PrinterDataCalculationEngine.ResolveTonerCalculationMethodId(result.TonerCalculation.CalculationMethod.Trim());
+                }
+                return result;
             }
             catch (Exception ex)
             {
@@ -245,104 +254,8 @@ namespace OjX.Core.Services
             }
         }
 
-        /// <summary>
-        /// Null text becomes empty, and a blank SNMP version becomes "SNMPv2c".
-        /// </summary>
-        private static OidMappingInfo ToMappingInfo(MappingBody mapping)
-        {
-            return new OidMappingInfo
-            {
-                OidFunctionId = mapping.OidFunctionId,
-                FunctionName = mapping.FunctionName ?? string.Empty,
-                DisplayName = mapping.DisplayName ?? string.Empty,
-                Category = mapping.Category ?? string.Empty,
-                Oid = mapping.Oid ?? string.Empty,
-                SnmpVersion = string.IsNullOrWhiteSpace(mapping.SnmpVersion) ? "SNMPv2c" : mapping.SnmpVersion,
-                Priority = mapping.Priority,
-                DataType = mapping.DataType,
-                Unit = mapping.Unit,
-                TonerCalculationMethod = mapping.TonerCalculationMethod
-            };
-        }
-
-        /// <summary>
-        /// A blank method name becomes "Direct", and the method id is resolved from the name, so
-        /// the two always agree.
-        /// </summary>
-        private static TonerCalculationInfo? ToTonerCalculationInfo(TonerBody? toner)
-        {
-            if (toner == null)
-            {
-                return null;
-            }
-
-            var calculationMethod = string.IsNullOrWhiteSpace(toner.CalculationMethod)
-                ? "Direct"
-                : toner.CalculationMethod.Trim();
-
-            return new TonerCalculationInfo
-            {
-                CalculationMethodId = BRIRETO.Services.Calculators.PrinterDataCalculationEngine.ResolveTonerCalculationMethodId(calculationMethod),
-                CalculationMethod = calculationMethod,
-                BlackTonerLevelOid = toner.BlackTonerLevelOid,
-                BlackTonerMaxOid = toner.BlackTonerMaxOid,
-                BlackMaxCapacity = toner.BlackMaxCapacity,
-                CyanTonerLevelOid = toner.CyanTonerLevelOid,
-                CyanTonerMaxOid = toner.CyanTonerMaxOid,
-                CyanMaxCapacity = toner.CyanMaxCapacity,
-                MagentaTonerLevelOid = toner.MagentaTonerLevelOid,
-                MagentaTonerMaxOid = toner.MagentaTonerMaxOid,
-                MagentaMaxCapacity = toner.MagentaMaxCapacity,
-                YellowTonerLevelOid = toner.YellowTonerLevelOid,
-                YellowTonerMaxOid = toner.YellowTonerMaxOid,
-                YellowMaxCapacity = toner.YellowMaxCapacity,
-                Notes = toner.Notes
-            };
-        }
-
-        // Reply bodies, as the server sends them (the desktop reads the same JSON into
-        // BRIRETO.Models.OidLookupResponse and ContractResponse).
-
-        private class LookupResponseBody
-        {
-            public bool Success { get; set; }
-            public string? Message { get; set; }
-            public List<MappingBody>? OidMappings { get; set; }
-            public TonerBody? TonerCalculation { get; set; }
-            public string? CounterFormula { get; set; }
-        }
-
-        private class MappingBody
-        {
-            public int OidFunctionId { get; set; }
-            public string? FunctionName { get; set; }
-            public string? DisplayName { get; set; }
-            public string? Category { get; set; }
-            public string? Oid { get; set; }
-            public string? SnmpVersion { get; set; }
-            public int Priority { get; set; }
-            public string? DataType { get; set; }
-            public string? Unit { get; set; }
-            public string? TonerCalculationMethod { get; set; }
-        }
-
-        private class TonerBody
-        {
-            public string? CalculationMethod { get; set; }
-            public string? BlackTonerLevelOid { get; set; }
-            public string? BlackTonerMaxOid { get; set; }
-            public int? BlackMaxCapacity { get; set; }
-            public string? CyanTonerLevelOid { get; set; }
-            public string? CyanTonerMaxOid { get; set; }
-            public int? CyanMaxCapacity { get; set; }
-            public string? MagentaTonerLevelOid { get; set; }
-            public string? MagentaTonerMaxOid { get; set; }
-            public int? MagentaMaxCapacity { get; set; }
-            public string? YellowTonerLevelOid { get; set; }
-            public string? YellowTonerMaxOid { get; set; }
-            public int? YellowMaxCapacity { get; set; }
-            public string? Notes { get; set; }
-        }
+        // Reply bodies the local models do not match, as the server sends them (the desktop reads
+        // the same JSON into BRIRETO.Models.ContractResponse and ErrorResponse).
 
         private class ContractResponseBody
         {
