@@ -2,7 +2,9 @@
  * Reads one printer over SNMP (UDP 161, the printer's community). Each OID mapping is read in
  * Priority order with its own SNMP version ("SNMPv1" -> V1, anything else -> V2c), and its value
  * fills the PrinterCounterData property of the same name as the mapping's FunctionName; the first
- * value read per function wins. Every mapping leaves one OidVerificationData line (raw value or
+ * value read per function wins. A toner level mapping's raw value counts as a percentage only when
+ * its TonerCalculationMethod is direct (blank included); otherwise the level stays null unless a
+ * TonerCalculation computes it. Every mapping leaves one OidVerificationData line (raw value or
  * error). With a CounterFormula the black, colour and total counts are recomputed from the
  * numeric readings keyed by OidFunctionId (CounterCalculator). With a TonerCalculation the level
  * and max OIDs it names are read and PrinterDataCalculationEngine.CalculateToner turns them into
@@ -85,7 +87,12 @@ namespace OjX.Core.Services
                 if (read.Number.HasValue)
                 {
                     counters.TryAdd(mapping.OidFunctionId, read.Number.Value);
-                    SetReading(data, mapping.FunctionName, (int)read.Number.Value);
+                    // 토너 원시 값은 직접(백분율) 방식일 때만 잔량 %로 사용, 그 밖에는 TonerCalculation이 계산
+                    if (!mapping.FunctionName.EndsWith("TonerLevel", StringComparison.Ordinal)
+                        || PrinterDataCalculationEngine.ResolveTonerCalculationMethodId(mapping.TonerCalculationMethod?.Trim() ?? string.Empty) == 0)
+                    {
+                        SetReading(data, mapping.FunctionName, (int)read.Number.Value);
+                    }
                 }
                 else if (IsNumericFunction(mapping.FunctionName))
                 {

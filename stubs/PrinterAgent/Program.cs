@@ -1,4 +1,5 @@
-// Stand-in for a network printer: runs SnmpAgent on UDP 161 of a loopback address until Ctrl+C.
+// Stand-in for a network printer: runs SnmpAgent on UDP 161 and its web page (PrinterWebPage) on
+// TCP 80 of a loopback address until Ctrl+C.
 // Usage: PrinterAgent <address> <table-file> [port]
 using System;
 using System.Globalization;
@@ -22,7 +23,11 @@ namespace PrinterAgent
             using var agent = new SnmpAgent(address, args[1], port);
             agent.Log = message => Console.WriteLine(message);
             agent.Start();
-            Console.WriteLine($"SNMP agent listening on {address}:{agent.Port}/udp, community \"{SnmpAgent.Community}\", {agent.Table.Count} OIDs from {args[1]}. Ctrl+C stops it.");
+            using var page = new PrinterWebPage(agent);
+            page.Log = message => Console.WriteLine(message);
+            page.Start();
+            Console.WriteLine($"SNMP agent listening on {address}:{agent.Port}/udp, community \"{SnmpAgent.Community}\", {agent.Table.Count} OIDs from {args[1]}.");
+            Console.WriteLine($"Web page on http://{address}:{page.Port}/. Ctrl+C stops both.");
 
             var stopped = new ManualResetEventSlim();
             void OnSignal(PosixSignalContext context) { context.Cancel = true; stopped.Set(); }

@@ -1,7 +1,8 @@
 /*
  * Rule tests of OjX.Core: counter formula arithmetic and its display text, a whole reading through
  * CounterCollectionService against the PrinterAgent stand-in on 127.0.0.3 (mapped counters, the
- * formula, toner percentages from level/max), an unreachable printer on 127.0.0.4, and
+ * formula, toner percentages from level/max), raw non-direct toner levels on 127.0.0.6, an
+ * unreachable printer on 127.0.0.4, and
  * StorageService (every Printer field round-trips, settings defaults, InstanceId matching).
  * The storage tests set the process-wide BRIRETO_DATA_DIR, so they sit in the non-parallel
  * collection DataDirCollection; every test class that sets that variable belongs in it.
@@ -128,6 +129,32 @@ namespace BRIRETO.Tests
             Assert.Equal(printer.OidMappings.Count, data.OidVerificationData.Count);
             Assert.Equal("15234", data.OidVerificationData.Single(v => v.FunctionName == "TotalPrintCount").RawValue);
             Assert.NotNull(data.OidVerificationData.Single(v => v.FunctionName == "CyanTonerLevel").Error);
+        }
+
+        [Fact]
+        public async Task RawTonerLevelOfANonDirectMappingIsNoPercentage()
+        {
+            using var agent = new SnmpAgent(IPAddress.Parse("127.0.0.6"), Table);
+            agent.Start();
+
+            // 서버의 샘플 프린터 매핑 (MaxAndCurrent), TonerCalculation 없음: 4550 등은 잔량 %가 아님
+            var printer = new Printer { IpAddress = "127.0.0.6", OidMappings = { Mapping(1, "TotalPrintCount", Total) } };
+            var colours = new[] { "Black", "Cyan", "Magenta", "Yellow" };
+            for (int i = 0; i < colours.Length; i++)
+            {
+                var toner = Mapping(10 + i, colours[i] + "TonerLevel", Level + (i + 1));
+                toner.TonerCalculationMethod = "MaxAndCurrent";
+                printer.OidMappings.Add(toner);
+            }
+
+            var data = await new CounterCollectionService().CollectCountersAsync(printer);
+
+            Assert.True(data.IsSuccess, data.ErrorMessage);
+            Assert.Equal(15234, data.TotalPrintCount);
+            Assert.Null(data.BlackTonerLevel);
+            Assert.Null(data.CyanTonerLevel);
+            Assert.Null(data.MagentaTonerLevel);
+            Assert.Null(data.YellowTonerLevel);
         }
 
         [Fact]

@@ -195,8 +195,8 @@ namespace BRIRETO.ViewModels
         }
 
         /// <summary>
-        /// Clears the busy state, marks printers the server rejected, saves the list, and may start
-        /// a contract refresh in the background. Invoke returns at the first await, so the save
+        /// Clears the busy state, marks printers the server rejected, saves the list, shows the
+        /// server's rejection reasons, and may start a contract refresh in the background. Invoke returns at the first await, so the save
         /// completes after the handler has returned to the service.
         /// </summary>
         private void OnCollectionCompleted(object? sender, CollectionCompletedEventArgs e)
@@ -231,6 +231,9 @@ namespace BRIRETO.ViewModels
 
                 // JSON 파일에 저장
                 await _localStorageService.SavePrintersAsync(Printers);
+
+                // 서버 거부 사유 안내 (사유가 없으면 바로 반환)
+                if (e.ServerResult != null) ShowRejectionReasonsDialog(e.ServerResult);
 
                 // 계약 만료 임박 시 계약 정보 갱신
                 _ = CheckAndRefreshContractInfoAsync();
