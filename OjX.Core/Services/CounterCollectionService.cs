@@ -89,7 +89,7 @@ namespace OjX.Core.Services
                     counters.TryAdd(mapping.OidFunctionId, read.Number.Value);
                     // 토너 원시 값은 직접(백분율) 방식일 때만 잔량 %로 사용, 그 밖에는 TonerCalculation이 계산
                     if (!mapping.FunctionName.EndsWith("TonerLevel", StringComparison.Ordinal)
-                        || PrinterDataCalculationEngine.ResolveTonerCalculationMethodId(mapping.TonerCalculationMethod?.Trim() ?? string.Empty) == 0)
+                        || ResolveMethodId(mapping.TonerCalculationMethod) == 0)
                     {
                         SetReading(data, mapping.FunctionName, (int)read.Number.Value);
                     }
@@ -163,8 +163,7 @@ namespace OjX.Core.Services
         private static void ApplyTonerCalculation(PrinterCounterData data, TonerCalculationInfo info, DeviceReader reader, List<OidMappingInfo> mappings)
         {
             // AutoCollectionService는 CalculationMethod만 채우므로 이름에서 ID를 다시 구함
-            var method = string.IsNullOrWhiteSpace(info.CalculationMethod) ? "Direct" : info.CalculationMethod.Trim();
-            info.CalculationMethodId = PrinterDataCalculationEngine.ResolveTonerCalculationMethodId(method);
+            info.CalculationMethodId = ResolveMethodId(info.CalculationMethod);
 
             var oids = new[]
             {
@@ -189,6 +188,12 @@ namespace OjX.Core.Services
             if (!string.IsNullOrEmpty(info.CyanTonerLevelOid)) data.CyanTonerLevel = result.CyanTonerLevel;
             if (!string.IsNullOrEmpty(info.MagentaTonerLevelOid)) data.MagentaTonerLevel = result.MagentaTonerLevel;
             if (!string.IsNullOrEmpty(info.YellowTonerLevelOid)) data.YellowTonerLevel = result.YellowTonerLevel;
+        }
+
+        /// <summary>The engine's method id of a method name; a blank name is Direct (0).</summary>
+        private static int ResolveMethodId(string? method)
+        {
+            return PrinterDataCalculationEngine.ResolveTonerCalculationMethodId(string.IsNullOrWhiteSpace(method) ? "Direct" : method.Trim());
         }
 
         private static void SetReading(PrinterCounterData data, string functionName, int value)

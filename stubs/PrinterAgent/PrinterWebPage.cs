@@ -14,7 +14,7 @@ namespace PrinterAgent
 {
     public sealed class PrinterWebPage : IDisposable
     {
-        public const int DefaultPort = 80;
+        public const int Port = 80;
         private const string SysName = "1.3.6.1.2.1.1.5.0";
         private const string Model = "1.3.6.1.2.1.25.3.2.1.3.1";
         private const string Serial = "1.3.6.1.2.1.43.5.1.1.17.1";
@@ -24,10 +24,9 @@ namespace PrinterAgent
         private Thread? _loop;
 
         /// <summary>The page of the agent's printer, on the agent's address.</summary>
-        public PrinterWebPage(SnmpAgent agent, int port = DefaultPort)
+        public PrinterWebPage(SnmpAgent agent)
         {
             Address = agent.Address;
-            Port = port;
             string Value(string oid) => WebUtility.HtmlEncode(agent.Table.FirstOrDefault(v => v.Id.ToString() == oid)?.Data.ToString() ?? "");
             _page = Encoding.UTF8.GetBytes(
                 $"<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"><title>{Value(SysName)}</title></head>\n<body>\n" +
@@ -36,8 +35,6 @@ namespace PrinterAgent
 
         public IPAddress Address { get; }
 
-        public int Port { get; private set; }
-
         public Action<string>? Log { get; set; }
 
         public void Start()
@@ -45,7 +42,6 @@ namespace PrinterAgent
             if (_listener != null) throw new InvalidOperationException("Already started.");
             var listener = new TcpListener(Address, Port);
             listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             _listener = listener;
             _loop = new Thread(() => Serve(listener)) { IsBackground = true, Name = "PrinterWebPage " + Address };
             _loop.Start();

@@ -27,7 +27,7 @@ namespace PrinterAgent
             page.Log = message => Console.WriteLine(message);
             page.Start();
             Console.WriteLine($"SNMP agent listening on {address}:{agent.Port}/udp, community \"{SnmpAgent.Community}\", {agent.Table.Count} OIDs from {args[1]}.");
-            Console.WriteLine($"Web page on http://{address}:{page.Port}/. Ctrl+C stops both.");
+            Console.WriteLine($"Web page on http://{address}:{PrinterWebPage.Port}/. Ctrl+C stops both.");
 
             var stopped = new ManualResetEventSlim();
             void OnSignal(PosixSignalContext context) { context.Cancel = true; stopped.Set(); }

@@ -196,8 +196,9 @@ namespace BRIRETO.ViewModels
 
         /// <summary>
         /// Clears the busy state, marks printers the server rejected, saves the list, shows the
-        /// server's rejection reasons, and may start a contract refresh in the background. Invoke returns at the first await, so the save
-        /// completes after the handler has returned to the service.
+        /// server's rejection reasons, and may start a contract refresh in the background. Invoke
+        /// returns at the first await, so the save completes after the handler has returned to the
+        /// service.
         /// </summary>
         private void OnCollectionCompleted(object? sender, CollectionCompletedEventArgs e)
         {
