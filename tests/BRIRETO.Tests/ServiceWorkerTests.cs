@@ -87,7 +87,12 @@ namespace BRIRETO.Tests
             Assert.DoesNotContain("(시도 2/3)", log);
             Assert.Contains("프린터 제거됨: 삭제된 프린터", log);
             Assert.Contains("❌ 서버 전송 최종 실패", log);
-            Assert.Equal("오프라인", LoadPrinters(dataDir).Single(p => p.Id == 3).Status);
+            var saved = LoadPrinters(dataDir);
+            Assert.Equal("오프라인", saved.Single(p => p.Id == 3).Status);
+            // The rejection tracking and the removal outlive the cycle.
+            Assert.DoesNotContain(saved, p => p.Id == 2);
+            Assert.NotNull(saved.Single(p => p.Id == 1).FirstRejectionDate);
+            Assert.Contains("SubscriptionExpired", saved.Single(p => p.Id == 1).LastRejectionReason);
         }
 
         [Fact]

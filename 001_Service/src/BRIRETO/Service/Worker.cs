@@ -5,7 +5,7 @@
  * good reading are uploaded one by one with bounded, linearly delayed retries. Printer objects are
  * changed in place, so status, counter data, rejection tracking and contract fields all ride on
  * the same list. Rejections that match a permanent reason, or that outlast the grace period, drop
- * the printer from the in-memory list.
+ * the printer from the list, which is saved again after the uploads.
  */
 using OjX.Core.Models;
 using OjX.Core.Services;
@@ -145,6 +145,9 @@ namespace BRIRETO.Service
                 // MemberId is null when no settings were loaded, and it is passed through
                 // unchanged.
                 await UploadCountersToServerAsync(printers, settings?.MemberId, ct);
+
+                // 6. 거부 추적 및 제거 결과 저장
+                await _storageService.SavePrintersAsync(printers);
             }
 
             _logger.LogInformation("=== 카운터 수집 주기 완료 ===");
