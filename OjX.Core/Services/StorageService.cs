@@ -5,8 +5,8 @@
  * on every call, under one lock for the whole process; the folder is created on the first save.
  * printers.json is the single store of printer identity (it replaces the old
  * printer_registry.json of LocalPrinterRegistry), so GetInstanceId and SyncWithServer apply that
- * registry's matching rules to the stored printer records: same serial and IP, then a serial held
- * by exactly one record, else a new GUID. Serials are compared trimmed, a missing one as
+ * registry's matching rules to the stored printer records: same serial and IP, then a known serial
+ * held by exactly one record, else a new GUID. Serials are compared trimmed, a missing one as
  * "UNKNOWN"; there is no MAC step because a printer record has no MAC.
  */
 using System;
@@ -232,7 +232,8 @@ namespace OjX.Core.Services
 
         /// <summary>
         /// The registry's rules: same serial and same IP first; otherwise the one record holding
-        /// the serial (a printer that changed address); two or more such records match nothing.
+        /// the serial (a printer that changed address); two or more such records, or a blank or
+        /// UNKNOWN serial, match nothing.
         /// </summary>
         private static T? FindMatch<T>(IEnumerable<T> records, Func<T, string?> serialOf, Func<T, string?> ipOf, string? serialNumber, string? ipAddress)
             where T : class
@@ -243,7 +244,7 @@ namespace OjX.Core.Services
             var bySerialAndIp = sameSerial.FirstOrDefault(r => ipOf(r) == ipAddress);
             if (bySerialAndIp != null) return bySerialAndIp;
 
-            return sameSerial.Count == 1 ? sameSerial[0] : null;
+            return sameSerial.Count == 1 && !string.IsNullOrEmpty(serial) && serial != "UNKNOWN" ? sameSerial[0] : null;
         }
 
         /// <summary>

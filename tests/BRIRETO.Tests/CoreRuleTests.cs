@@ -319,6 +319,12 @@ namespace BRIRETO.Tests
             Assert.False(ambiguous.IsServerIdentityVerified);
             Assert.NotEqual(newId, storage.GetInstanceId(new Printer { SerialNumber = "S9", IpAddress = "10.0.0.10" }));
 
+            // A printer without a serial is not another one without a serial at a new address.
+            var noSerial = new Printer { IpAddress = "10.0.0.40" };
+            storage.GetInstanceId(noSerial);
+            await storage.SavePrintersAsync((await storage.LoadPrintersAsync()).Append(noSerial));
+            Assert.NotEqual(noSerial.InstanceId, storage.GetInstanceId(new Printer { IpAddress = "10.0.0.41" }));
+
             // 서버 ID 동기화 후에는 같은 장치가 서버 ID를 받음
             var synced = new Printer { SerialNumber = "S3", IpAddress = "10.0.0.30" };
             storage.SyncWithServer(synced, "srv-d");

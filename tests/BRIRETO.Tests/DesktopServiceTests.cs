@@ -101,6 +101,7 @@ namespace BRIRETO.Tests
             // A mistyped password first, then the right one with the same client (a fresh page
             // token each time, the session cookie read back by the current-member call).
             var wrong = await api.LoginAsync(Email, "Demo-Pass-2024");
+            api.SetBaseUrl(server.BaseUrl);  // the address may change after a request
             var email = await api.LoginAsync(Email, Password);
             var wrongPin = await api.SimpleLoginAsync(SimpleId, "482914");
             var simple = await api.SimpleLoginAsync(SimpleId, SimplePin);
@@ -125,6 +126,12 @@ namespace BRIRETO.Tests
                 Assert.Equal(1, ok.CurrentPrinterCount);
             }
             Assert.False(string.IsNullOrEmpty(simple!.Token));
+
+            // A redirect after the form post, but the current-member lookup names no member.
+            using var noMember = PortalServer.PortalServerApp.Start(ActiveData(root => root["Members"]![0]!["Id"] = 0));
+            var unconfirmed = await NewApi(noMember).LoginAsync(Email, Password);
+            Assert.False(unconfirmed!.Success);
+            Assert.Null(unconfirmed.MemberId);
         }
 
         [Fact]

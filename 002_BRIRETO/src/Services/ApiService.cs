@@ -212,19 +212,19 @@ public class ApiService : IApiService
                 var memberInfo = await GetCurrentMemberInfoAsync();
                 
                 // memberInfo is null when the current-member call fails or reports a non-positive
-                // MemberId. The login is still reported as successful, carrying only the email the
-                // user typed.
+                // MemberId. The server then never confirmed a signed-in member, so the login fails,
+                // carrying only the email the user typed.
                 if (memberInfo != null)
                 {
                     return memberInfo;
                 }
                 else
                 {
-                    // 회원 정보 조회 실패 시 기본 응답
+                    // 회원 정보 조회 실패 시 로그인 실패
                     return new LoginResponse 
                     { 
-                        Success = true, 
-                        Message = "로그인 성공",
+                        Success = false, 
+                        Message = "로그인을 확인할 수 없습니다.\n\n회원 정보를 조회하지 못했습니다. 다시 시도해주세요.",
                         Email = email
                     };
                 }
@@ -291,8 +291,8 @@ public class ApiService : IApiService
     /// </summary>
     private async Task<LoginResponse?> GetCurrentMemberInfoAsync()
     {
-        // Returns null on every failure path so LoginAsync can fall back to its minimal success
-        // response. A LoginResponse is built only for a member with a positive id.
+        // Returns null on every failure path so LoginAsync can report the login as unconfirmed.
+        // A LoginResponse is built only for a member with a positive id.
         try
         {
             // This call carries the cookies that the login POST stored in _cookieContainer.
@@ -310,7 +310,7 @@ public class ApiService : IApiService
                     if (memberData.MemberId <= 0)
                     {
                         // A reply whose MemberId is 0 or less counts as no member and gives null,
-                        // which sends LoginAsync to its fallback.
+                        // which makes LoginAsync report a failed login.
                         return null;
                     }
                     
@@ -369,10 +369,13 @@ public class ApiService : IApiService
         _baseUrl = DEFAULT_BASE_URL;
     }
     
+    /// <summary>
+    /// Changes only _baseUrl: every request URL is absolute, and the client refuses property
+    /// changes once it has sent a request, so the address can change at any time.
+    /// </summary>
     public void SetBaseUrl(string baseUrl)
     {
         _baseUrl = baseUrl.TrimEnd('/');
-        _httpClient.BaseAddress = new Uri(_baseUrl);
     }
     
     public string GetBaseUrl() => _baseUrl;

@@ -718,7 +718,8 @@ namespace BRIRETO.Services
                 if (printer == null) continue;
 
                 // 거부 사유 파악 (이름 매칭 시도)
-                var reason = reasons?.FirstOrDefault(r => r.Contains(printer.Name ?? "") || r.Contains(rejectedId.ToString())) ?? "알 수 없음";
+                var reason = reasons?.FirstOrDefault(r => (!string.IsNullOrEmpty(printer.Name) && r.Contains(printer.Name))
+                    || System.Text.RegularExpressions.Regex.IsMatch(r, $@"\b{rejectedId}\b")) ?? "알 수 없음";
 
                 // 영구 제외 사유는 즉시 삭제
                 if (IsPermanentRejection(reason))

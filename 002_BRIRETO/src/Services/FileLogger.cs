@@ -85,9 +85,11 @@ namespace BRIRETO.Services
 
             try
             {
-                // The lock serializes appends; each call opens, appends to and closes the file.
+                // The lock serializes appends; each call opens, appends to and closes the file. The
+                // folder is made here too, since logging may be switched on after startup.
                 lock (_lock)
                 {
+                    Directory.CreateDirectory(LogDirectory);
                     var timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
                     var logMessage = $"[{timestamp}] {message}";
 

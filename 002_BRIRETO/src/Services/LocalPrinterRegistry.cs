@@ -2,9 +2,9 @@
  * Keeps a JSON file of printer records keyed by InstanceId under the local application data
  * folder. The file is loaded once in the constructor and rewritten whole after every change.
  * GetOrAssignInstanceId matches a reported device by MAC, then by serial plus IP, then by a unique
- * serial, and creates a new GUID record only when none fit. SyncWithServer stores or refreshes a
- * record under a server-supplied ID, and FindByServerInstanceId reports whether such a record
- * exists.
+ * known serial, and creates a new GUID record only when none fit. SyncWithServer stores or
+ * refreshes a record under a server-supplied ID, and FindByServerInstanceId reports whether such a
+ * record exists.
  */
 using System;
 using System.Collections.Generic;
@@ -120,8 +120,9 @@ namespace BRIRETO.Services
             var matchesBySerialOnly = _registry.Values.Where(i => i.SerialNumber == serialNumber).ToList();
             // Example: serial A1 is stored twice, at .10 and .11, and is now reported from .12.
             // There are two candidates, so neither is chosen and a new record is made. With a
-            // single candidate, that record would be updated to .12.
-            if (matchesBySerialOnly.Count == 1)
+            // single candidate, that record would be updated to .12. A missing serial (blank or
+            // UNKNOWN) names no device, so it never matches by serial alone.
+            if (matchesBySerialOnly.Count == 1 && !string.IsNullOrEmpty(serialNumber) && serialNumber != "UNKNOWN")
             {
                 UpdateItem(matchesBySerialOnly[0], serialNumber, ipAddress, macAddress);
                 return matchesBySerialOnly[0].InstanceId;

@@ -226,14 +226,15 @@ namespace BRIRETO.Services
         {
             try
             {
-                if (File.Exists(_cacheFilePath))
-                {
-                    File.Delete(_cacheFilePath);
-                }
+                // Memory is reset first, so a file that cannot be deleted does not keep it.
                 _cachedFunctions = null;
                 // MinValue makes any later age check exceed 24 hours, on top of the null list that
                 // already forces a reload.
                 _lastUpdateTime = DateTime.MinValue;
+                if (File.Exists(_cacheFilePath))
+                {
+                    File.Delete(_cacheFilePath);
+                }
             }
             catch (Exception)
             {

@@ -338,19 +338,21 @@ namespace BRIRETO.Services
         }
 
         /// <summary>
-        /// Turns the n, r and t escapes back into control characters first, then turns doubled
-        /// backslashes into one, the reverse of the order EscapeField uses.
+        /// Reads the escapes left to right in one pass, so a doubled backslash followed by n, r or
+        /// t gives a backslash and the letter, the reverse of EscapeField.
         /// </summary>
         private static string UnescapeField(string field)
         {
             if (string.IsNullOrEmpty(field))
                 return string.Empty;
 
-            return field
-                .Replace("\\n", "\n")
-                .Replace("\\r", "\r")
-                .Replace("\\t", "\t")
-                .Replace("\\\\", "\\");
+            return Regex.Replace(field, @"\\(.)", m => m.Groups[1].Value switch
+            {
+                "n" => "\n",
+                "r" => "\r",
+                "t" => "\t",
+                var other => other
+            });
         }
     }
 }

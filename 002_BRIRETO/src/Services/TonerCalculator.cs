@@ -168,9 +168,8 @@ namespace BRIRETO.Services
         /// </summary>
         public static int CalculateTonerPercentFromUsed(int tonerLevelUsed, int tonerLevelMax)
         {
-            // Passes the used amount straight to the capacity formula, so 300 used of 1000 returns
-            // 30.
-            return CalculateTonerPercentFromCapacity(tonerLevelUsed, tonerLevelMax);
+            // The remainder goes to the capacity formula, so 300 used of 1000 returns 70.
+            return CalculateTonerPercentFromCapacity(tonerLevelMax - tonerLevelUsed, tonerLevelMax);
         }
     }
 }

@@ -75,11 +75,13 @@ namespace BRIRETO.ViewModels
 
                     // SetProperty has already stored the text, so when the change came from
                     // SelectedSite the names match and the selection survives; only typed text
-                    // that differs drops the site and its departments.
+                    // that differs drops the site and its departments, the full list included, so
+                    // the department filter cannot bring the old site's departments back.
                     if (_selectedSite != null && _selectedSite.Name != value?.Trim())
                     {
                         _selectedSite = null;
                         OnPropertyChanged(nameof(SelectedSite));
+                        _allDepartments.Clear();
                         Departments.Clear();
                         // The SelectedDepartment setter does nothing further on null, so the text
                         // is cleared separately on the next line.
@@ -307,6 +309,8 @@ namespace BRIRETO.ViewModels
             try
             {
                 var departments = await _apiService.GetDepartmentsAsync(siteId);
+                // A reply for a site that is no longer selected is dropped.
+                if (_selectedSite?.Id != siteId) return;
                 _allDepartments = departments.ToList();
                 Departments.Clear();
                 foreach (var dept in departments)

@@ -1658,8 +1658,9 @@ namespace BRIRETO.ViewModels
         }
 
         /// <summary>
-        /// Clears the stored session and the typed credentials, and resets LoginSuccessful and the
-        /// status text. The other member fields and the panel visibility flags keep their values.
+        /// Clears the stored session and the typed credentials, resets LoginSuccessful and the
+        /// status text, swaps the account summary back for the login form and disables the add
+        /// buttons. The other member fields keep their values.
         /// </summary>
         private void Logout()
         {
@@ -1680,9 +1681,10 @@ namespace BRIRETO.ViewModels
             // 버튼 상태 업데이트
             OnPropertyChanged(nameof(LoginSuccessful));
             // LoginSuccessful has a private auto-setter that raises nothing, so its change must be
-            // announced by hand. IsLoginFormVisible is re-announced without its value being
-            // changed.
-            OnPropertyChanged(nameof(IsLoginFormVisible));
+            // announced by hand. The login form and the account summary swap back.
+            IsLoginFormVisible = true;
+            IsLoginInfoVisible = false;
+            UpdateButtonStates();
 
             // 로그인 버튼 상태 업데이트
             LoginCommand.RaiseCanExecuteChanged();

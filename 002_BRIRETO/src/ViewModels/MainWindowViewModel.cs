@@ -653,8 +653,9 @@ namespace BRIRETO.ViewModels
             }
             catch (Exception ex)
             {
-                // Failures from the service, the contract lookup or the save all end here. The
-                // printer may then be left in its in-progress status.
+                // Failures from the service, the contract lookup or the save all end here, and the
+                // printer leaves its in-progress status.
+                printer.Status = "Offline";
                 MessageBoxService.Show(
                     $"오류 발생:\n{ex.Message}",
                     "오류",
@@ -1077,7 +1078,7 @@ namespace BRIRETO.ViewModels
             {
                 newPrinter = new Printer
                 {
-                    Id = Printers.Count + 1,
+                    Id = Printers.Select(p => p.Id).DefaultIfEmpty().Max() + 1,
                     Name = $"{printerInfo.Manufacturer} {printerInfo.Model}",
                     IpAddress = printerInfo.IP,
                     Manufacturer = printerInfo.Manufacturer,
@@ -1944,14 +1945,15 @@ namespace BRIRETO.ViewModels
         /// </summary>
         public void Cleanup()
         {
-            // Detaches the session and progress handlers that the constructor attached, then
-            // disposes the auto-collection service. The view model should not be used for
-            // collection after this.
+            // Detaches the session, progress and timer-tick handlers that the constructor
+            // attached, then disposes the auto-collection service. The view model should not be
+            // used for collection after this.
             _sessionService.SessionChanged -= OnSessionChanged;
             
             _autoCollectionService.StateChanged -= OnAutoCollectionStateChanged;
             _autoCollectionService.CollectionProgress -= OnCollectionProgress;
             _autoCollectionService.CollectionCompleted -= OnCollectionCompleted;
+            _autoCollectionService.CollectionTimerTicked -= OnCollectionTimerTicked;
             
             _autoCollectionService.Dispose();
         }

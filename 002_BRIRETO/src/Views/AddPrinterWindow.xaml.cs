@@ -63,6 +63,13 @@ namespace BRIRETO.Views
                 return await OpenPrinterMatchingWindowAsync(printer);
             };
 
+            // PasswordBox.Password cannot be bound; the box is emptied when the form shows again.
+            LoginPasswordBox.PasswordChanged += (s, e) => _viewModel.Password = LoginPasswordBox.Password;
+            _viewModel.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(AddPrinterWindowViewModel.IsLoginFormVisible) && _viewModel.IsLoginFormVisible) LoginPasswordBox.Clear();
+            };
+
             _viewModel.RequestFocusIpAddress += (s, e) =>
             {
                 IpAddressTextBox.Focus();

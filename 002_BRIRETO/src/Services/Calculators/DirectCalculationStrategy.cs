@@ -273,7 +273,7 @@ namespace BRIRETO.Services.Calculators
 
         /// <summary>
         /// Without a formula the result equals the colour aggregate sum. With a formula, the result
-        /// is whatever EvaluateFormula yields.
+        /// is whatever EvaluateFormula yields, and a formula that cannot be evaluated throws.
         /// </summary>
         public int CalculateCounter(Dictionary<string, int?> rawData)
         {
@@ -286,7 +286,8 @@ namespace BRIRETO.Services.Calculators
             }
 
             // 사용자 정의 공식 평가 (간단한 구현)
-            return EvaluateFormula(_counterFormula, rawData);
+            return EvaluateFormula(_counterFormula, rawData)
+                ?? throw new FormatException($"카운터 공식을 계산할 수 없습니다: {_counterFormula}");
         }
 
         public int? CalculateToner(Dictionary<string, int?> rawData)
@@ -295,28 +296,27 @@ namespace BRIRETO.Services.Calculators
                 return null;
 
             var result = EvaluateFormula(_tonerFormula, rawData);
-            // A result outside 0 to 100 becomes null. A failed evaluation returns 0, which lies in
-            // range and is reported as 0 percent.
+            // A result outside 0 to 100, or a failed evaluation (null), becomes null.
             return result >= 0 && result <= 100 ? result : null;
         }
 
-        private int EvaluateFormula(string formula, Dictionary<string, int?> rawData)
+        private int? EvaluateFormula(string formula, Dictionary<string, int?> rawData)
         {
             try
             {
                 // 간단한 치환 방식
                 string expanded = formula;
                 
-                // Each collected key is substituted case-insensitively, in the dictionary's
-                // enumeration order, with null values written as 0. With BlackPrintCount 900 and
-                // ColorPrintCount 100, OID_BlackPrintCount + OID_ColorPrintCount becomes 900 +
-                // 100, which Compute evaluates to 1000.
+                // Each collected key is substituted case-insensitively as a whole word, so
+                // OID_TonerLevel leaves OID_TonerLevelMax alone, with null values written as 0.
+                // With BlackPrintCount 900 and ColorPrintCount 100, OID_BlackPrintCount +
+                // OID_ColorPrintCount becomes 900 + 100, which Compute evaluates to 1000.
                 foreach (var kvp in rawData)
                 {
                     // OID_{키} 형식 처리
                     expanded = System.Text.RegularExpressions.Regex.Replace(
                         expanded,
-                        $"OID_{kvp.Key}",
+                        $@"OID_{kvp.Key}\b",
                         (kvp.Value ?? 0).ToString(),
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 }
@@ -330,9 +330,8 @@ namespace BRIRETO.Services.Calculators
             }
             catch
             {
-                // Any exception yields 0, the same value as a formula that really evaluates to
-                // zero.
-                return 0;
+                // Any exception yields null, so a failure is never taken for a real zero.
+                return null;
             }
         }
     }

@@ -1,6 +1,7 @@
 /*
- * Decodes values from its listed manufacturer by trying a big-endian integer, then printable ASCII
- * text, then an uppercase hex string, and returns the first that succeeds.
+ * Decodes values from its listed manufacturer by trying a big-endian integer (for data that is not
+ * all printable), then printable ASCII text, then an uppercase hex string, and returns the first
+ * that succeeds.
  */
 using System;
 using System.Linq;
@@ -34,14 +35,14 @@ namespace BRIRETO.Services.Decoders
             if (data == null || data.Length == 0)
                 return string.Empty;
             
-            // 1차: Canon은 보통 표준 SNMP INTEGER (Big-endian) 형식 사용
-            if (data.Length <= 8)
+            // 1차: Canon은 보통 표준 SNMP INTEGER (Big-endian) 형식 사용, 출력 가능한 문자열 제외
+            if (data.Length <= 8 && !data.All(b => b >= 32 && b <= 126))
             {
                 try
                 {
-                    // Any payload of up to eight bytes becomes a number here, short text included:
-                    // "ABC" gives 0x414243 = 4276803. Only an eight-byte value with the top bit
-                    // set turns negative and moves on.
+                    // A payload of up to eight bytes that is not all printable becomes a number
+                    // here, while short text such as "ABC" goes on to the ASCII step. Only an
+                    // eight-byte value with the top bit set turns negative and moves on.
                     long value = 0;
                     for (int i = 0; i < data.Length; i++)
                     {
@@ -60,9 +61,9 @@ namespace BRIRETO.Services.Decoders
             try
             {
                 string str = System.Text.Encoding.ASCII.GetString(data);
-                // Accepts only printable ASCII or whitespace that is not all blank. Encoding.ASCII
-                // returns bytes above 127 as '?', which passes this check.
-                if (str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
+                // Accepts only printable ASCII or whitespace that is not all blank. Bytes above 127
+                // are refused, because Encoding.ASCII would return them as '?'.
+                if (data.All(b => b < 128) && str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
                 {
                     string result = str.Trim();
                     return result;

@@ -1,9 +1,9 @@
 /*
  * Decodes values for its listed spellings, preferring text. It tries a NUL-terminated run of
  * printable bytes first, then the whole array as ASCII, then a big-endian integer of up to eight
- * bytes, and finally uppercase hex. Both text paths go through CleanHpModelName, which strips a
- * leading prefix, collapses whitespace and puts "HP " in front. Every text result therefore begins
- * with that prefix.
+ * bytes, and finally uppercase hex. Both text paths go through CleanHpModelName, which collapses
+ * whitespace and turns a leading maker name into "HP "; text without one, such as a serial or a
+ * status word, keeps its own form.
  */
 using System;
 using System.Linq;
@@ -59,9 +59,8 @@ namespace BRIRETO.Services.Decoders
             {
                 string str = Encoding.ASCII.GetString(data);
                 // Reached when the first pass met a control byte such as a tab. Whitespace is
-                // allowed here, and Encoding.ASCII turns bytes above 127 into '?', which also
-                // passes.
-                if (str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
+                // allowed here; bytes above 127, which Encoding.ASCII would turn into '?', are not.
+                if (data.All(b => b < 128) && str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
                 {
                     string result = str.Trim();
                     
@@ -155,17 +154,19 @@ namespace BRIRETO.Services.Decoders
                 return modelName;
                 
             // "Hewlett-Packard MODEL" → "MODEL" (접두사 제거)
-            modelName = Regex.Replace(modelName, @"^(Hewlett-Packard|Hewlett Packard|HP)\s*", "", RegexOptions.IgnoreCase);
+            string withoutMaker = Regex.Replace(modelName, @"^(Hewlett-Packard|Hewlett Packard|HP)\s*", "", RegexOptions.IgnoreCase);
+            bool hadMakerPrefix = withoutMaker.Length < modelName.Length;
+            modelName = withoutMaker;
             
             // 공백 정리
             modelName = Regex.Replace(modelName, @"\s+", " "); // 연속 공백 → 단일 공백
             modelName = modelName.Trim();
             
-            // "HP"로 시작하도록 보장
-            if (!modelName.StartsWith("HP", StringComparison.OrdinalIgnoreCase))
+            // 제조사 접두사가 있던 경우에만 "HP"로 시작하도록 보장
+            if (hadMakerPrefix && !modelName.StartsWith("HP", StringComparison.OrdinalIgnoreCase))
             {
-                // Any text that does not already start with the prefix gets it, so a word like
-                // "Ready" becomes "HP Ready".
+                // "Hewlett-Packard LaserJet" becomes "HP LaserJet", while a word like "Ready" or
+                // a serial stays as it is.
                 modelName = "HP " + modelName;
             }
             

@@ -1,6 +1,7 @@
 /*
- * Turns values from its listed manufacturer into decimal text. It tries a four-byte integer in
- * machine byte order, then a big-endian number from the first eight bytes, then hex.
+ * Turns values from its listed manufacturer into text. Printable ASCII is returned as text (model
+ * names, serials); otherwise it tries a four-byte big-endian integer, then a big-endian number from
+ * the first eight bytes, then hex.
  */
 using System;
 using System.Linq;
@@ -30,13 +31,15 @@ namespace BRIRETO.Services.Decoders
 
         public string Decode(byte[] data)
         {
-            // 1차: 4바이트 정수형 (BitConverter, 시스템 바이트 순서)
+            // 0차: 출력 가능한 ASCII 문자열 (모델명, 시리얼 등)
+            if (data.Length > 0 && data.All(b => b >= 32 && b <= 126))
+                return System.Text.Encoding.ASCII.GetString(data).Trim();
+
+            // 1차: 4바이트 정수형 (SNMP 바이트 순서, Big-endian)
             if (data.Length == 4)
             {
-                // BitConverter follows system byte order, which is little-endian on usual Windows
-                // hardware. Bytes 01 00 00 00 give 1 here, while the big-endian step below would
-                // give 16777216.
-                int intValue = BitConverter.ToInt32(data, 0);
+                // Bytes 00 00 01 2C give 300.
+                int intValue = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(data);
                 if (intValue >= 0)
                 {
                     return intValue.ToString();

@@ -74,9 +74,8 @@ namespace BRIRETO.Services.Decoders
             {
                 string str = System.Text.Encoding.ASCII.GetString(data);
                 // Only data longer than eight bytes, or eight with the top bit set, gets here.
-                // Encoding.ASCII maps bytes above 127 to '?', so text the UTF-8 step rejected can
-                // pass here with '?' in it.
-                if (str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
+                // Bytes above 127 are refused, because Encoding.ASCII would map them to '?'.
+                if (data.All(b => b < 128) && str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
                 {
                     return str.Trim();
                 }

@@ -1,6 +1,7 @@
 /*
- * Generic fallback that decodes any value. It tries a big-endian number for up to eight bytes,
- * then printable UTF-8, then printable ASCII, then a four-byte machine-order integer, then hex.
+ * Generic fallback that decodes any value. It tries a big-endian number for up to eight bytes that
+ * are not all printable, then printable UTF-8, then printable ASCII, then a four-byte machine-order
+ * integer, then hex.
  * CanDecode accepts all input without looking at the manufacturer list.
  */
 using System;
@@ -42,21 +43,20 @@ namespace BRIRETO.Services.Decoders
             if (data == null || data.Length == 0)
                 return string.Empty;
 
-            // 1차: Big-endian 정수형 처리 (표준 SNMP)
-            if (data.Length <= 8)
+            // 1차: Big-endian 정수형 처리 (표준 SNMP), 출력 가능한 문자열 제외
+            if (data.Length <= 8 && !data.All(b => b >= 32 && b <= 126))
             {
                 try
                 {
                     long value = 0;
                     for (int i = 0; i < data.Length; i++)
                     {
-                        // Example: 00 00 01 2C gives 300. Short text is read as a number too, so
-                        // bytes 31 32 give 12594 rather than "12".
+                        // Example: 00 00 01 2C gives 300. Short text is left to the text steps,
+                        // so bytes 31 32 give "12".
                         value = (value << 8) | data[i];
                     }
                     
-                    // Only an eight-byte value with the top bit set can turn negative, so the text
-                    // steps mainly see data longer than eight bytes.
+                    // Only an eight-byte value with the top bit set can turn negative.
                     if (value >= 0) // 음수는 무시
                         return value.ToString();
                 }
@@ -85,10 +85,9 @@ namespace BRIRETO.Services.Decoders
             // 3차: ASCII 문자열 (MIB-2 표준)
             try
             {
-                // Encoding.ASCII maps bytes above 127 to '?', so data rejected as UTF-8 may pass
-                // here with '?' in place of those bytes.
+                // Bytes above 127 are refused, because Encoding.ASCII would turn them into '?'.
                 string str = System.Text.Encoding.ASCII.GetString(data);
-                if (str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
+                if (data.All(b => b < 128) && str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
                 {
                     return str.Trim();
                 }

@@ -1,6 +1,6 @@
 /*
- * Decodes values for its listed names by trying a big-endian integer for up to eight bytes, then
- * printable ASCII, then printable UTF-8, then hex.
+ * Decodes values for its listed names by trying a big-endian integer for up to eight bytes that
+ * are not all printable, then printable ASCII, then printable UTF-8, then hex.
  */
 using System;
 using System.Linq;
@@ -35,16 +35,16 @@ namespace BRIRETO.Services.Decoders
             if (data == null || data.Length == 0)
                 return string.Empty;
 
-            // 1차: Big-endian 정수형 처리 (Xerox Engine Life 등)
-            if (data.Length <= 8)
+            // 1차: Big-endian 정수형 처리 (Xerox Engine Life 등), 출력 가능한 문자열 제외
+            if (data.Length <= 8 && !data.All(b => b >= 32 && b <= 126))
             {
                 try
                 {
                     long value = 0;
                     for (int i = 0; i < data.Length; i++)
                     {
-                        // As in the standard decoder, short text becomes a number: bytes 31 32
-                        // give 12594.
+                        // Bytes 00 00 01 2C give 300, while short text such as "C70" goes on to
+                        // the ASCII step.
                         value = (value << 8) | data[i];
                     }
                     
@@ -60,9 +60,9 @@ namespace BRIRETO.Services.Decoders
             try
             {
                 string str = System.Text.Encoding.ASCII.GetString(data);
-                // Encoding.ASCII maps bytes above 127 to '?', which counts as printable, so longer
-                // payloads with high bytes can be returned as text with '?' in them.
-                if (str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
+                // Bytes above 127 are refused here, because Encoding.ASCII would turn them into
+                // '?', which counts as printable.
+                if (data.All(b => b < 128) && str.All(c => (c >= 32 && c <= 126) || char.IsWhiteSpace(c)) && !string.IsNullOrWhiteSpace(str))
                 {
                     string result = str.Trim();
                     return result;
