@@ -21,7 +21,7 @@ Log.Logger = new LoggerConfiguration()
 
 try
 {
-    // ✅ 1. 환경 변수에서 잠재적인 런타임 환경 체크
+    // 환경 변수에서 잠재적인 런타임 환경 체크
     string env = Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT")
         ?? Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT")
         ?? "Production";
@@ -32,7 +32,7 @@ try
 
     var builder = Host.CreateApplicationBuilder(args);
 
-    // ✅ 2. API 서버 주소
+    // API 서버 주소
     var apiUrl = "https://printer-counter.example";
     Log.Information("API 서버 주소: {ApiUrl}", apiUrl);
 
@@ -43,7 +43,7 @@ try
         options.ServiceName = "BRIRETO Counter Collection Service";
     });
 
-    // ✅ 3. 서비스 등록
+    // 서비스 등록
     builder.Services.AddSingleton<IStorageService, StorageService>();
     builder.Services.AddSingleton<ICounterCollectionService, CounterCollectionService>();
     

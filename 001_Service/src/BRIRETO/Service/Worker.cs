@@ -60,7 +60,7 @@ namespace BRIRETO.Service
             _rejectionGracePeriodDays = GetIntSetting(configuration, "ServicePolicy:RejectionGracePeriodDays", 7);
             _cycleErrorDelayMinutes = GetIntSetting(configuration, "ServicePolicy:CycleErrorDelayMinutes", 1);
 
-            // ✅ 환경 변수 우선 확인
+            // 환경 변수 우선 확인
             string? envBaseUrl = Environment.GetEnvironmentVariable("BRIRETO_API_BASE_URL");
             if (string.IsNullOrWhiteSpace(envBaseUrl))
             {
