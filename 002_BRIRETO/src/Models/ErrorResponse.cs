@@ -197,7 +197,7 @@ namespace BRIRETO.Models
         public string? InstanceId { get; set; }
     }
 
-    // ===== 조회 API 응답 (중복 방지 Phase 2) =====
+    // ===== 조회 API 응답 (중복 방지) =====
 
     /// <summary>단순 프린터 정보 조회 응답</summary>
     public class PrinterSearchResponse

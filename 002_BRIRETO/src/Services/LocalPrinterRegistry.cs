@@ -204,7 +204,7 @@ namespace BRIRETO.Services
         }
 
         /// <summary>
-        /// 서버 InstanceId로 로컬 레코드 조회 (Phase 3)
+        /// 서버 InstanceId로 로컬 레코드 조회
         /// </summary>
         public string? FindByServerInstanceId(string serverInstanceId)
         {

@@ -9,7 +9,7 @@ using OjX.Core.Services.Calculators;
 namespace BRIRETO.Services.Calculators
 {
     /// <summary>
-    /// OJVIEW 엔진 브릿지 — Cycle 59-2에서 OjX SSoT로 이관.
+    /// OJVIEW 엔진 브릿지 — OjX SSoT로 이관.
     /// 신규 코드는 OjX.Core.Services.Calculators.CounterCalculator 직접 사용 권장.
     /// </summary>
     public static class CounterCalculator
