@@ -504,10 +504,7 @@ public class ApiService : IApiService
                 {
                     // The error body is first read as an ErrorResponse to get the server's
                     // message. When the message is missing, the status code name is used instead.
-                    var errorResponse = JsonSerializer.Deserialize<ErrorResponse>(content, new JsonSerializerOptions
-                    {
-                        PropertyNameCaseInsensitive = true
-                    });
+                    var errorResponse = JsonSerializer.Deserialize<ErrorResponse>(content, ApiJsonOptions);
                     return new BatchUploadResult
                     {
                         Success = false,
@@ -979,10 +976,7 @@ public class ApiService : IApiService
                 // e.g. "등록 실패: Conflict" for a 409.
                 try
                 {
-                    var errorResult = JsonSerializer.Deserialize<RegisterPrinterResponse>(errorContent, new JsonSerializerOptions
-                    {
-                        PropertyNameCaseInsensitive = true
-                    });
+                    var errorResult = JsonSerializer.Deserialize<RegisterPrinterResponse>(errorContent, ApiJsonOptions);
                     
                     if (!string.IsNullOrWhiteSpace(errorResult?.Message))
                     {

@@ -131,8 +131,6 @@ namespace BRIRETO.Services
                     return new SyncResult { Success = false, Message = "제조사 또는 모델 정보 없음" };
                 }
 
-                bool hasExistingMappings = printer.OidMappings.Any();
-
                 var lookupResponse = await OidLookupHelper.LookupWithFallbackAsync(
                     _apiService,
                     printer.Manufacturer,
@@ -147,7 +145,6 @@ namespace BRIRETO.Services
                 }
 
                 var response = lookupResponse!;
-                int oldCount = printer.OidMappings.Count;
                 // The signature is taken before the overwrite so that the old and new states can
                 // be compared afterwards.
                 string oldSignature = BuildOidSnapshotSignature(printer);

@@ -45,18 +45,16 @@ namespace BRIRETO.Services
                 // === 1단계: 표준 OID Walk ===
                 statusProgress?.Report("장비 정보 확인중");
 
-                var detectVersion = Lextm.SharpSnmpLib.VersionCode.V1;
-
                 var detectOid = "1.3.6.1.2.1.1.2.0";
-                var detectedJson = await GetValueAsync(ipAddress, detectOid, detectVersion);
+                var sysObjectId = await GetValueAsync(ipAddress, detectOid, Lextm.SharpSnmpLib.VersionCode.V1);
                 
-                if (string.IsNullOrEmpty(detectedJson))
+                if (string.IsNullOrEmpty(sysObjectId))
                 {
                     // v1 실패 시 v2c 시도
-                    detectedJson = await GetValueAsync(ipAddress, detectOid, Lextm.SharpSnmpLib.VersionCode.V2);
+                    sysObjectId = await GetValueAsync(ipAddress, detectOid, Lextm.SharpSnmpLib.VersionCode.V2);
                 }
                 
-                System.Nullable<int> detectedId = OjX.Core.Services.PrinterOidConstants.ParseEnterpriseNumber(detectedJson);
+                int? detectedId = OjX.Core.Services.PrinterOidConstants.ParseEnterpriseNumber(sysObjectId);
 
                 // 실제로 성공적으로 수집된 버전을 기록할 변수
                 var standardVersionStr = "v1"; // 기본값
@@ -193,12 +191,9 @@ namespace BRIRETO.Services
                 percentProgress?.Report(100);
                 statusProgress?.Report("수집 결과 정리중");
                 statusProgress?.Report($"수집 완료: {allData.Count}개 항목");
-
-                _ = allData.Count;
             }
             catch (Exception ex)
             {
-                var _ = $"수집 실패: {ex.GetType().Name}: {ex.Message}";
                 FileLogger.LogException(nameof(PrinterScanService) + ".CollectAllDataAsync", ex);
                 statusProgress?.Report($"수집 실패: {ex.Message}");
             }
@@ -237,11 +232,11 @@ namespace BRIRETO.Services
 
                 onVersionChanged?.Invoke("v1");
 
-                var v1WalkOptions = CreateWalkOptions(OjX.Core.Services.SnmpWalkExecutionMode.GetNext);
-                var v2WalkBulkOptions = CreateWalkOptions(OjX.Core.Services.SnmpWalkExecutionMode.GetBulk);
+                var getNextWalkOptions = CreateWalkOptions(OjX.Core.Services.SnmpWalkExecutionMode.GetNext);
+                var getBulkWalkOptions = CreateWalkOptions(OjX.Core.Services.SnmpWalkExecutionMode.GetBulk);
 
                 // v1 GETNEXT: v1에서 성공하면 즉시 수집을 완료합니다.
-                var v1Attempt = await TryWalkAsync(Lextm.SharpSnmpLib.VersionCode.V1, v1WalkOptions);
+                var v1Attempt = await TryWalkAsync(Lextm.SharpSnmpLib.VersionCode.V1, getNextWalkOptions);
                 if (v1Attempt.Items.Count > 0)
                 {
                     return (v1Attempt.Items, "v1");
@@ -253,7 +248,7 @@ namespace BRIRETO.Services
                 onVersionChanged?.Invoke("v2c");
 
                 // v2c GETBULK
-                var v2BulkAttempt = await TryWalkAsync(Lextm.SharpSnmpLib.VersionCode.V2, v2WalkBulkOptions);
+                var v2BulkAttempt = await TryWalkAsync(Lextm.SharpSnmpLib.VersionCode.V2, getBulkWalkOptions);
                 if (v2BulkAttempt.Items.Count > 0)
                 {
                     return (v2BulkAttempt.Items, "v2c");
@@ -264,7 +259,7 @@ namespace BRIRETO.Services
                     : $"[{nameof(PrinterScanService)}] {context} v2c GETBULK 결과 0건, v2c GETNEXT 재시도: {rootOid}");
 
                 // v2c GETNEXT: 최후의 시도. GETNEXT Walk로 모든 OID 수집
-                var v2Attempt = await TryWalkAsync(Lextm.SharpSnmpLib.VersionCode.V2, v1WalkOptions);
+                var v2Attempt = await TryWalkAsync(Lextm.SharpSnmpLib.VersionCode.V2, getNextWalkOptions);
                 return (v2Attempt.Items, "v2c");
             }
         }

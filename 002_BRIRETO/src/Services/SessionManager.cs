@@ -127,7 +127,6 @@ namespace BRIRETO.Services
         {
             lock (_lock)
             {
-                _ = _currentSession;
                 _currentSession = null;
                 OnSessionChanged(null);
             }

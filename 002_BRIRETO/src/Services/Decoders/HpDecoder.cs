@@ -46,9 +46,9 @@ namespace BRIRETO.Services.Decoders
             {
                 // An empty return means the first pass rejected the data, not that the value was
                 // empty.
-                string tvData = ConvertHpHexString(data);
-                if (!string.IsNullOrEmpty(tvData))
-                    return tvData;
+                string asciiText = ExtractPrintableAscii(data);
+                if (!string.IsNullOrEmpty(asciiText))
+                    return asciiText;
             }
             catch
             {
@@ -103,7 +103,7 @@ namespace BRIRETO.Services.Decoders
         /// 바이트 배열에서 출력 가능한 ASCII 문자열 추출
         /// NULL 바이트에서 종료, 그 외 비ASCII 바이트가 있으면 빈 문자열 반환
         /// </summary>
-        private string ConvertHpHexString(byte[] data)
+        private string ExtractPrintableAscii(byte[] data)
         {
             try
             {
