@@ -611,11 +611,9 @@ namespace BRIRETO.ViewModels
             }
             else
             {
-                // Only to satisfy nullable analysis; the branch already excludes null.
-                var search = searchText ?? string.Empty;
                 var filtered = _allSites
-                    .Where(s => s.Name.AsSpan().Contains(search.AsSpan(), StringComparison.OrdinalIgnoreCase)
-                             || MatchesInitialConsonants(s.Name, search))
+                    .Where(s => s.Name.AsSpan().Contains(searchText.AsSpan(), StringComparison.OrdinalIgnoreCase)
+                             || MatchesInitialConsonants(s.Name, searchText))
                     .ToList();
 
                 Sites.Clear();
@@ -641,10 +639,9 @@ namespace BRIRETO.ViewModels
             }
             else
             {
-                var search = searchText ?? string.Empty;
                 var filtered = _allDepartments
-                    .Where(d => d.Name.AsSpan().Contains(search.AsSpan(), StringComparison.OrdinalIgnoreCase)
-                             || MatchesInitialConsonants(d.Name, search))
+                    .Where(d => d.Name.AsSpan().Contains(searchText.AsSpan(), StringComparison.OrdinalIgnoreCase)
+                             || MatchesInitialConsonants(d.Name, searchText))
                     .ToList();
 
                 Departments.Clear();

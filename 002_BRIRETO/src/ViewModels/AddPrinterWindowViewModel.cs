@@ -838,12 +838,10 @@ namespace BRIRETO.ViewModels
                     return;
                 }
 
-                // HasMappings has already rejected a missing result, so the null-forgiving copy is
-                // only for the compiler.
-                var oidLookup2 = oidLookup!;
-
+                // HasMappings has already rejected a missing result, so the null-forgiving
+                // operator is only for the compiler.
                 printer.HasServerMapping = true;
-                printer.ServerMappingCount = oidLookup2.OidMappings?.Count ?? 0;
+                printer.ServerMappingCount = oidLookup!.OidMappings?.Count ?? 0;
                 printer.NeedsInfoRegistrationForAddPrinter = false;
 
                 // Uses the SNMP community "public" and converts the server's mapping and toner
@@ -854,10 +852,10 @@ namespace BRIRETO.ViewModels
                     Manufacturer = printer.Manufacturer,
                     Model = printer.Model,
                     SerialNumber = printer.SerialNumber,
-                    OidMappings = OidLookupHelper.ToLocalMappings(oidLookup2.OidMappings ?? Enumerable.Empty<BRIRETO.Models.OidMappingDto>()),
+                    OidMappings = OidLookupHelper.ToLocalMappings(oidLookup.OidMappings ?? Enumerable.Empty<BRIRETO.Models.OidMappingDto>()),
                     Community = "public",
-                    CounterFormula = oidLookup2.CounterFormula,
-                    TonerCalculation = MapTonerCalculationInfo(oidLookup2.TonerCalculation)
+                    CounterFormula = oidLookup.CounterFormula,
+                    TonerCalculation = MapTonerCalculationInfo(oidLookup.TonerCalculation)
                 };
 
                 // The instance ID comes from local storage for this IP and serial, so registration
@@ -871,9 +869,9 @@ namespace BRIRETO.ViewModels
                 {
                     // The counter service reports nullable counts; each present value is widened
                     // to long and a missing one stays null.
-                    printer.TotalCounter = counterData.TotalPrintCount.HasValue ? (long?)counterData.TotalPrintCount.Value : null;
-                    printer.MonoCounter = counterData.BlackPrintCount.HasValue ? (long?)counterData.BlackPrintCount.Value : null;
-                    printer.ColorCounter = counterData.ColorPrintCount.HasValue ? (long?)counterData.ColorPrintCount.Value : null;
+                    printer.TotalCounter = counterData.TotalPrintCount.HasValue ? counterData.TotalPrintCount.Value : null;
+                    printer.MonoCounter = counterData.BlackPrintCount.HasValue ? counterData.BlackPrintCount.Value : null;
+                    printer.ColorCounter = counterData.ColorPrintCount.HasValue ? counterData.ColorPrintCount.Value : null;
                     printer.TonerBlack = counterData.BlackTonerLevel;
                     printer.TonerCyan = counterData.CyanTonerLevel;
                     printer.TonerMagenta = counterData.MagentaTonerLevel;
@@ -1259,8 +1257,7 @@ namespace BRIRETO.ViewModels
         /// </summary>
         private async Task<BatchProcessingResult> HandleNewPrinterAsync(PrinterInfo printerToAdd, bool isBatchMode)
         {
-            var tempInstanceId = Guid.NewGuid().ToString();
-            printerToAdd.InstanceId = tempInstanceId;
+            printerToAdd.InstanceId = Guid.NewGuid().ToString();
             ShowSuccess("새로운 프린터입니다. 설치 위치를 입력해주세요.");
 
             if (RequestLocationSelection != null)

@@ -209,7 +209,7 @@ namespace BRIRETO.ViewModels
                 // command states, and the getter then reads the service's own flag.
                 IsCollecting = false;
                 
-                // ✅ 수집 완료 상태 업데이트
+                // 수집 완료 상태 업데이트
                 CollectionStatus = e.SuccessCount > 0 ? "수집 완료" : "수집 실패";
                 // Progress is forced to 100 even when every printer failed. Only CollectionStatus
                 // and StatusText show the failure.
@@ -631,7 +631,7 @@ namespace BRIRETO.ViewModels
                         $"컬러: {counterData.ColorPrintCount:N0}매",
                         "수집 완료",
                         MessageBoxButton.OK,
-                        MessageBoxImage.Asterisk);
+                        MessageBoxImage.Information);
                 }
                 else
                 {
@@ -785,7 +785,7 @@ namespace BRIRETO.ViewModels
                         "이제 프린터를 추가하고 카운터를 수집할 수 있습니다.",
                         "로그인 성공",
                         MessageBoxButton.OK,
-                        MessageBoxImage.Asterisk);
+                        MessageBoxImage.Information);
                 }
             }
             catch (Exception ex)
@@ -906,7 +906,7 @@ namespace BRIRETO.ViewModels
                 var addPrinterWindow = CreateAddPrinterWindow();
                 addPrinterWindow.Owner = owner;
                 
-                var result = addPrinterWindow.ShowDialog();
+                addPrinterWindow.ShowDialog();
             }
             catch (Exception ex)
             {
@@ -1038,7 +1038,7 @@ namespace BRIRETO.ViewModels
                                 result.Message ?? "프린터 이동이 완료되었습니다.",
                                 sameSiteOnly ? "위치 변경 완료" : "장소 이동 완료",
                                 MessageBoxButton.OK,
-                                MessageBoxImage.Asterisk);
+                                MessageBoxImage.Information);
                         }
                         else
                         {
@@ -1237,7 +1237,7 @@ namespace BRIRETO.ViewModels
         }
 
         /// <summary>
-        /// LoginWindow에서 프린터 등록 완료 시 호출되는 메서드
+        /// AddPrinterWindow에서 프린터 등록 완료 시 호출되는 메서드
         /// </summary>
         public async void OnPrinterRegistered(PrinterInfo printerInfo, int serverId, int? siteId)
         {
@@ -1287,7 +1287,7 @@ namespace BRIRETO.ViewModels
                     message += $"- 토너(Black): {printer.CounterData.BlackTonerLevel}%\n";
             }
 
-            MessageBoxService.Show(message, "프린터 추가 완료", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBoxService.Show(message, "프린터 추가 완료", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         /// <summary>
@@ -1399,7 +1399,7 @@ namespace BRIRETO.ViewModels
                             "시작 프로그램에서 해제되었습니다.\n\n다음 Windows 시작 시 자동으로 실행되지 않습니다.",
                             "시작 프로그램 해제",
                             MessageBoxButton.OK,
-                            MessageBoxImage.Asterisk);
+                            MessageBoxImage.Information);
                     }
                 }
                 else
@@ -1412,7 +1412,7 @@ namespace BRIRETO.ViewModels
                             "시작 프로그램에 등록되었습니다.\n\n다음 Windows 시작 시 자동으로 실행됩니다.",
                             "시작 프로그램 등록",
                             MessageBoxButton.OK,
-                            MessageBoxImage.Asterisk);
+                            MessageBoxImage.Information);
                     }
                 }
 

@@ -44,7 +44,7 @@ namespace BRIRETO.ViewModels
     {
         private readonly IApiService _apiService;
         private readonly PrinterInfo _printerInfo;
-        private readonly WebBrowser _webView;
+        private readonly WebBrowser _webBrowser;
         private readonly WebView2 _edgeWebView;
         /// <summary>
         /// True while WebView2 is the active engine. It decides which control is visible, which one
@@ -189,13 +189,13 @@ namespace BRIRETO.ViewModels
         {
             _apiService = apiService ?? throw new ArgumentNullException(nameof(apiService));
             _printerInfo = printerInfo ?? throw new ArgumentNullException(nameof(printerInfo));
-            _webView = webBrowser ?? throw new ArgumentNullException(nameof(webBrowser));
+            _webBrowser = webBrowser ?? throw new ArgumentNullException(nameof(webBrowser));
             _edgeWebView = edgeWebView ?? throw new ArgumentNullException(nameof(edgeWebView));
             _useWebView2 = false;
 
             ApplyBrowserVisibility();
-            _webView.Navigating += WebView_Navigating;
-            _webView.LoadCompleted += WebView_LoadCompleted;
+            _webBrowser.Navigating += WebBrowser_Navigating;
+            _webBrowser.LoadCompleted += WebBrowser_LoadCompleted;
             _edgeWebView.NavigationStarting += EdgeWebView_NavigationStarting;
             _edgeWebView.NavigationCompleted += EdgeWebView_NavigationCompleted;
 
@@ -265,7 +265,7 @@ namespace BRIRETO.ViewModels
                     return;
                 }
 
-                NavigateWithIe((_webView.Source ?? new Uri(PrinterUrl)).ToString());
+                NavigateWithIe((_webBrowser.Source ?? new Uri(PrinterUrl)).ToString());
             }
             catch (Exception ex)
             {
@@ -394,8 +394,8 @@ namespace BRIRETO.ViewModels
                 return await CaptureWebView2ScreenshotAsync(element);
             }
 
-            var originWidth = _webView.Width;
-            var originHeight = _webView.Height;
+            var originWidth = _webBrowser.Width;
+            var originHeight = _webBrowser.Height;
 
             try
             {
@@ -428,12 +428,12 @@ namespace BRIRETO.ViewModels
 
                 // Growing the control to the full document size lets the page lay out completely.
                 // The 800 ms delay gives it time to re-render before drawing.
-                _webView.Width = width;
-                _webView.Height = height;
-                _webView.UpdateLayout();
+                _webBrowser.Width = width;
+                _webBrowser.Height = height;
+                _webBrowser.UpdateLayout();
                 await Task.Delay(800);
 
-                var document = _webView.Document;
+                var document = _webBrowser.Document;
                 if (document == null)
                 {
                     return CaptureControlScreenshot(element);
@@ -524,9 +524,9 @@ namespace BRIRETO.ViewModels
                 // Restores the width and height saved before resizing, so the control returns to
                 // its original size, including automatic sizing when that was NaN, after success,
                 // fallback or exception.
-                _webView.Width = double.IsNaN(originWidth) ? double.NaN : originWidth;
-                _webView.Height = double.IsNaN(originHeight) ? double.NaN : originHeight;
-                _webView.UpdateLayout();
+                _webBrowser.Width = originWidth;
+                _webBrowser.Height = originHeight;
+                _webBrowser.UpdateLayout();
             }
         }
 
@@ -794,12 +794,12 @@ return collect(document);
 
             try
             {
-                if (_webView.Document == null)
+                if (_webBrowser.Document == null)
                 {
                     return false;
                 }
 
-                dynamic document = _webView.Document;
+                dynamic document = _webBrowser.Document;
 
                 var body = document.body;
                 var documentElement = document.documentElement;
@@ -976,7 +976,7 @@ return collect(document);
             _edgeWebView.Visibility = _useWebView2
                 ? System.Windows.Visibility.Visible
                 : System.Windows.Visibility.Collapsed;
-            _webView.Visibility = _useWebView2
+            _webBrowser.Visibility = _useWebView2
                 ? System.Windows.Visibility.Collapsed
                 : System.Windows.Visibility.Visible;
             OnPropertyChanged(nameof(BrowserEngineStatus));
@@ -1045,12 +1045,12 @@ return collect(document);
         private void NavigateWithIe(string url) 
         { 
             _currentUrl = url; 
-            _webView.Navigate(url); 
+            _webBrowser.Navigate(url); 
         }
 
         private FrameworkElement GetActiveBrowserElement()
         {
-            return _useWebView2 ? (FrameworkElement)_edgeWebView : _webView;
+            return _useWebView2 ? _edgeWebView : _webBrowser;
         }
 
         /// <summary>
@@ -1064,7 +1064,7 @@ return collect(document);
                 return _edgeWebView.Source?.ToString() ?? _currentUrl ?? PrinterUrl;
             }
 
-            return _webView.Source?.ToString() ?? _currentUrl ?? PrinterUrl;
+            return _webBrowser.Source?.ToString() ?? _currentUrl ?? PrinterUrl;
         }
 
         /// <summary>
@@ -1085,7 +1085,7 @@ return collect(document);
             var pageTitle = "알 수 없는 페이지";
             var htmlContent = string.Empty;
 
-            dynamic document = _webView.Document;
+            dynamic document = _webBrowser.Document;
             if (document != null)
             {
                 pageTitle = (string)(document.title ?? $"페이지 {CapturedPages.Count + 1}");
@@ -1148,7 +1148,7 @@ return collect(document);
 
             try
             {
-                var document = _webView.Document;
+                var document = _webBrowser.Document;
                 if (document == null)
                 {
                     return _isPageLoaded;
@@ -1168,7 +1168,7 @@ return collect(document);
         /// A new navigation clears the loaded flag so capture waits for it. A null target keeps the
         /// previous address.
         /// </summary>
-        private void WebView_Navigating(object sender, NavigatingCancelEventArgs e)
+        private void WebBrowser_Navigating(object sender, NavigatingCancelEventArgs e)
         {
             _isPageLoaded = false;
             _currentUrl = e.Uri?.ToString() ?? _currentUrl;
@@ -1179,7 +1179,7 @@ return collect(document);
         /// Async void event handler: marks the page loaded, then may raise FirstPageReady after the
         /// document confirms it is ready.
         /// </summary>
-        private async void WebView_LoadCompleted(object sender, NavigationEventArgs e)
+        private async void WebBrowser_LoadCompleted(object sender, NavigationEventArgs e)
         {
             _isPageLoaded = true;
             UpdateStatus();

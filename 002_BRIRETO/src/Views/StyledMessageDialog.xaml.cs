@@ -51,21 +51,21 @@ namespace BRIRETO.Views
             if (icon == MessageBoxImage.Information || icon == MessageBoxImage.Asterisk)
             {
                 // Circle for Info
-                var path = new System.Windows.Shapes.Ellipse 
+                var circle = new System.Windows.Shapes.Ellipse 
                 { 
                     Width = 24, Height = 24, 
                     Fill = accentBrush 
                 };
-                IconCanvas.Children.Add(path);
+                IconCanvas.Children.Add(circle);
             }
             else if (icon == MessageBoxImage.Error || icon == MessageBoxImage.Hand || icon == MessageBoxImage.Stop)
             {
-                var path = new System.Windows.Shapes.Rectangle
+                var square = new System.Windows.Shapes.Rectangle
                 {
                     Width = 24, Height = 24, 
                     Fill = Brushes.DarkRed
                 };
-                IconCanvas.Children.Add(path);
+                IconCanvas.Children.Add(square);
             }
 
             // 버튼 할당
