@@ -869,9 +869,9 @@ namespace BRIRETO.ViewModels
                 {
                     // The counter service reports nullable counts; each present value is widened
                     // to long and a missing one stays null.
-                    printer.TotalCounter = counterData.TotalPrintCount.HasValue ? counterData.TotalPrintCount.Value : null;
-                    printer.MonoCounter = counterData.BlackPrintCount.HasValue ? counterData.BlackPrintCount.Value : null;
-                    printer.ColorCounter = counterData.ColorPrintCount.HasValue ? counterData.ColorPrintCount.Value : null;
+                    printer.TotalCounter = counterData.TotalPrintCount;
+                    printer.MonoCounter = counterData.BlackPrintCount;
+                    printer.ColorCounter = counterData.ColorPrintCount;
                     printer.TonerBlack = counterData.BlackTonerLevel;
                     printer.TonerCyan = counterData.CyanTonerLevel;
                     printer.TonerMagenta = counterData.MagentaTonerLevel;
